@@ -1,0 +1,21 @@
+namespace RALDANO.ScannerBridge.Certificates
+{
+    /// <summary>A generated certificate and its private key, as raw encodings.</summary>
+    public sealed class RALDANOGeneratedCertificate
+    {
+        public RALDANOGeneratedCertificate(byte[] certificateDer, byte[] privateKeyDer, string privateKeyPem, string subject, string thumbprint)
+        {
+            CertificateDer = certificateDer;
+            PrivateKeyDer = privateKeyDer;
+            PrivateKeyPem = privateKeyPem;
+            Subject = subject;
+            Thumbprint = thumbprint;
+        }
+
+        public byte[] CertificateDer { get; }
+        public byte[] PrivateKeyDer { get; }
+        public string PrivateKeyPem { get; }
+        public string Subject { get; }
+        public string Thumbprint { get; }
+    }
+}
