@@ -22,15 +22,15 @@ namespace RALDANO.ScannerBridge.Certificates
         private const string SystemKeychain = "/Library/Keychains/System.keychain";
         private readonly IReadOnlyList<string> _trustedApplications;
 
-        /// <param name="trustedApplications">
+        /// <param name="trustedApplicationPaths">
         /// Application paths granted keychain access to the imported key and certificate
         /// (passed as <c>-T</c> to <c>security import</c>).
         /// </param>
-        public RALDANOMacKeychainCertificateStore(IEnumerable<string>? trustedApplications = null)
+        public RALDANOMacKeychainCertificateStore(IEnumerable<string>? trustedApplicationPaths = null)
         {
             // The list is copied, so later changes to the caller's sequence do not affect the -T
             // arguments.
-            _trustedApplications = trustedApplications?.ToArray() ?? Array.Empty<string>();
+            _trustedApplications = trustedApplicationPaths?.ToArray() ?? Array.Empty<string>();
         }
 
         // On macOS the private key cannot be supplied with a single certificate, so installation

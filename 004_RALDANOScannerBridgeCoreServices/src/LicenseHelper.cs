@@ -218,7 +218,7 @@ public class LicenseHelper
 
     private static IMachineCodeProvider CreateMachineCodeProvider()
     {
-        if (OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             return new MacOsMachineCodeProvider();
         if (OperatingSystem.IsWindows())
             return new WindowsMachineCodeProvider();
@@ -227,7 +227,7 @@ public class LicenseHelper
 
     private static ILicenseStorage CreateStorage(LicenseManagerOptions options)
     {
-        if (OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             return new MacOsLicenseStorage(options);
         if (OperatingSystem.IsWindows())
             return new WindowsLicenseStorage(options);
@@ -238,7 +238,7 @@ public class LicenseHelper
     {
         var options = new LicenseManagerOptions
         {
-            ServerBaseUrl = "https://licensing.vendor.example",
+            ServerBaseUrl = Environment.GetEnvironmentVariable("RALDANO_LICENSING_URL") ?? "https://licensing.vendor.example",
             AppId = _appId,
             LocalStoragePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScanWebConnect"),
             ApiKey = "<API_KEY>",

@@ -348,7 +348,7 @@ namespace RALDANO.ScannerBridge.Daemon
                     services.AddSingleton<RALDANO.ScannerBridge.Core.Services.RALDANOAutoScanService>();
                     services.AddSingleton<IASWCNScannerTransport, RALDANOInProcessTransport>();
                     services.AddSingleton<RALDANO.ScannerBridge.Api.Interfaces.IASWCNRequestQueue, RALDANO.ScannerBridge.Api.Services.RALDANORequestQueue>();
-                    services.AddScoped<RALDANO.ScannerBridge.Api.Interfaces.IASWCNScanRequestHandler, RALDANO.ScannerBridge.Api.Services.RALDANOScanRequestHandler>();
+                    services.AddSingleton<RALDANO.ScannerBridge.Api.Interfaces.IASWCNScanRequestHandler, RALDANO.ScannerBridge.Api.Services.RALDANOScanRequestHandler>();
                 })
                 .ConfigureWebHostDefaults(webBuilder =>
                 {

@@ -626,7 +626,7 @@ public class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         await outputStream.FlushAsync(cancellationToken);
     }
 
-    private static void WriteImageToJson(Utf8JsonWriter writer, RALDANOScannedImage image)
+    public static void WriteImageToJson(Utf8JsonWriter writer, RALDANOScannedImage image)
     {
         writer.WriteStartObject();
         writer.WriteString("base64Data", image.Base64Data);
