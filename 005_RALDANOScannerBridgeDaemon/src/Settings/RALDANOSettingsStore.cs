@@ -13,8 +13,9 @@ namespace RALDANO.ScannerBridge.Daemon.Settings;
 /// </summary>
 public sealed class RALDANOSettingsStore : IASWCNSettingsProvider
 {
+    // Created when missing, so that the licence, read later from the same folder, finds it too.
     private static readonly string Folder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScanWebConnect");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ScanWebConnect");
 
     private static readonly string FilePath = Path.Combine(Folder, "settings.json");
 
