@@ -8,5 +8,5 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
-[ -f "$here/shim/build/libRALDANOScannerBridgeShim.so" ] || bash "$here/shim/build.sh"
+[ "$here/shim/build/libRALDANOScannerBridgeShim.so" -nt "$here/shim/raldano_shim.cpp" ] || bash "$here/shim/build.sh"
 [ -f "$here/licensing/bin/Debug/net10.0/LicensingStandIn.dll" ] || dotnet build "$here/licensing" --nologo -v q >/dev/null

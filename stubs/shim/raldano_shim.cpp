@@ -345,6 +345,8 @@ int raldano_ocr_recognize(const char* imagePath, const char* languages, int* lin
     if (!pix) return 1;
     tesseract::TessBaseAPI api;
     if (api.Init(nullptr, tessLanguages.c_str()) != 0) { pixDestroy(&pix); return 2; }
+    // A page holds blocks of text anywhere, as Vision reads it; the API's own default is one block.
+    api.SetPageSegMode(tesseract::PSM_AUTO);
     api.SetImage(pix);
     if (pixGetXRes(pix) <= 0) api.SetSourceResolution(300);
     char* text = api.GetUTF8Text();
