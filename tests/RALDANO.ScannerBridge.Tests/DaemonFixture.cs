@@ -45,7 +45,7 @@ public sealed class DaemonFixture : IAsyncLifetime
             "<key>IOUSBDevice</key><array><dict><key>Product Identification</key><string>" + AmbirModelName + "</string>" +
             "<key>idVendor</key><integer>7628</integer><key>idProduct</key><integer>0x0490</integer></dict></array></dict></dict></plist>");
 
-        _process = Start(Home, ScannerDir, $"--ServiceSettings:Port={Port}");
+        _process = Process.Start(Command(Home, ScannerDir, $"--ServiceSettings:Port={Port}"))!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
@@ -78,7 +78,7 @@ public sealed class DaemonFixture : IAsyncLifetime
     }
 
     /// <summary>stubs/run-daemon.sh with these arguments, HOME and scanner folder.</summary>
-    public static Process Start(string home, string scannerDir, params string[] args)
+    public static ProcessStartInfo Command(string home, string scannerDir, params string[] args)
     {
         var startInfo = new ProcessStartInfo("bash")
         {
@@ -94,7 +94,7 @@ public sealed class DaemonFixture : IAsyncLifetime
         startInfo.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName;
         startInfo.Environment["RALDANO_SCANNER_DIR"] = scannerDir;
         startInfo.Environment.Remove("XDG_DATA_HOME");
-        return Process.Start(startInfo)!;
+        return startInfo;
     }
 
     /// <summary>Puts copies of a test image into a scanner's feeder, as sheets named in order.</summary>
@@ -112,7 +112,7 @@ public sealed class DaemonFixture : IAsyncLifetime
     public static async Task<JsonElement> ReadJsonAsync(HttpResponseMessage response)
         => JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
