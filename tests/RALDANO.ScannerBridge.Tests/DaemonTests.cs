@@ -74,7 +74,7 @@ public class DaemonTests(DaemonFixture daemon)
         Assert.Equal("Color", defaults.GetProperty("defaultColorMode").GetString());
 
         var saved = await daemon.PostJsonAsync("api/settings",
-            "{\"logLevel\":\"Debug\",\"enableLogging\":true,\"logDirectory\":\"/tmp/raldano-logs\",\"logRetainDays\":3," +
+            "{\"logLevel\":\"Debug\",\"enableLogging\":true,\"logDirectory\":\"logs\",\"logRetainDays\":3," +
             "\"defaultResolution\":600,\"defaultColorMode\":\"Grayscale\",\"defaultPageSize\":\"A4\",\"defaultImageFormat\":\"Jpeg\"}");
         Assert.True(saved.GetProperty("ok").GetBoolean());
         Assert.Equal(Path.Combine(daemon.Home, ".local/share/ScanWebConnect/settings.json"), saved.GetProperty("path").GetString());
@@ -88,6 +88,26 @@ public class DaemonTests(DaemonFixture daemon)
         Assert.Contains("DBG] Hiding unlicensed third-party scanner", daemon.Output);
 
         await daemon.PostJsonAsync("api/settings", "{\"logLevel\":\"Information\"}");
+    }
+
+    [Fact]
+    public async Task FileLoggingFromTheSettingsAppliesAtTheNextStart()
+    {
+        var restarted = new DaemonFixture();
+        var logs = Path.Combine(restarted.Home, "logs");
+        var settings = Directory.CreateDirectory(Path.Combine(restarted.Home, ".local/share/ScanWebConnect")).FullName;
+        File.WriteAllText(Path.Combine(settings, "settings.json"), $"{{\"EnableLogging\":true,\"LogDirectory\":\"{logs}\",\"LogRetainDays\":2}}");
+
+        await restarted.InitializeAsync();
+        try
+        {
+            var log = Assert.Single(Directory.GetFiles(logs, "daemon-*.log"));
+            Assert.Contains("RALDANO Scanner Bridge daemon starting", File.ReadAllText(log));
+        }
+        finally
+        {
+            await restarted.DisposeAsync();
+        }
     }
 
     [Fact]
