@@ -138,7 +138,7 @@ public sealed class RALDANOInProcessTransport : IASWCNScannerTransport
     {
         var sources = await _scanner.GetSourcesAsync();
         if (!sources.Any(s => string.Equals(s.Name, sourceName, StringComparison.OrdinalIgnoreCase)))
-            throw new ArgumentException($"No scanner named '{sourceName}' is available.", nameof(sourceName));
+            throw new ArgumentException($"No scanner named '{sourceName}' is available.");
     }
 
     private async Task<RALDANOScannerStatus> GetStatusAsync()
