@@ -4,6 +4,12 @@
 # RALDANO_LICENSING_URL, and the scanners as folders under RALDANO_SCANNER_DIR (a scratch copy of
 # stubs/scanners unless it is set). Arguments go on to the daemon.
 set -euo pipefail
+# Each user has a temporary folder of their own, as TMPDIR gives one on macOS.
+if [ -z "${TMPDIR:-}" ]; then
+    TMPDIR=/tmp/user-$(id -u)
+    mkdir -p -m 700 "$TMPDIR"
+fi
+export TMPDIR
 root=$(cd "$(dirname "$0")/.." && pwd)
 bash "$root/stubs/install.sh"
 daemon="$root/005_RALDANOScannerBridgeDaemon/bin/Debug/net10.0/RALDANO.ScannerBridge.Daemon.dll"

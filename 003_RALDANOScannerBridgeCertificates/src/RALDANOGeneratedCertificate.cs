@@ -6,14 +6,12 @@ namespace RALDANO.ScannerBridge.Certificates
         public RALDANOGeneratedCertificate(byte[] certificateDer, byte[] privateKeyDer, string privateKeyPem, string subject, string thumbprint)
         {
             CertificateDer = certificateDer;
-            PrivateKeyDer = privateKeyDer;
             PrivateKeyPem = privateKeyPem;
             Subject = subject;
             Thumbprint = thumbprint;
         }
 
         public byte[] CertificateDer { get; }
-        public byte[] PrivateKeyDer { get; }
         public string PrivateKeyPem { get; }
         public string Subject { get; }
         public string Thumbprint { get; }

@@ -18,9 +18,6 @@ public static class IDCardReader
     /// </summary>
     public static DriversLicense ReadPdf417DriversLicenseBarcode(string text)
     {
-        if (!IsAamva(text))
-            throw new FormatException("The text has no AAMVA header.");
-
         // The header is followed by the six-digit issuer number and the two-digit version.
         var afterFileType = Header.Length + 5;
         var lines = text.Split('\n', '\r');

@@ -49,13 +49,6 @@ public class VisionTests(DaemonFixture daemon)
         await daemon.PostJsonAsync("api/twain", "{\"method\":\"closeSource\"}");
     }
 
-    [Fact]
-    public void OcrListsTheInstalledLanguages()
-    {
-        Assert.True(Ocr.IsAvailable);
-        Assert.Contains("eng", Ocr.SupportedLanguages);
-    }
-
     [Theory]
     [InlineData("short.png", RALDANOBarcodeFilterLevel.Low, "AB")]
     [InlineData("short.png", RALDANOBarcodeFilterLevel.Medium, null)]

@@ -45,18 +45,12 @@ public abstract class SignedLicenseFileStorage : ILicenseStorage
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var payload = JsonSerializer.Serialize(license);
         File.WriteAllText(_path, JsonSerializer.Serialize(new SignedLicense(payload, Convert.ToBase64String(Sign(payload)))));
-        Protect(_path);
     }
 
     public void Delete()
     {
         if (File.Exists(_path))
             File.Delete(_path);
-    }
-
-    /// <summary>Restricts access to the written file, where the platform needs it.</summary>
-    protected virtual void Protect(string path)
-    {
     }
 
     private byte[] Sign(string payload) => HMACSHA256.HashData(_hmacKey, Encoding.UTF8.GetBytes(payload));
