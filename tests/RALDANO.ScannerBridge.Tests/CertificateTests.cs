@@ -25,6 +25,12 @@ public class CertificateTests
         Environment.SetEnvironmentVariable("PATH", Path.Combine(DaemonFixture.RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
+    /// <summary>Puts back the System keychain as a test found it, or removes it when there was none.</summary>
+    private static void RestoreSystemKeychain(string? before)
+    {
+        if (before is null) File.Delete(SystemKeychain); else File.WriteAllText(SystemKeychain, before);
+    }
+
     private static async Task<(int ExitCode, string Output)> RunAsync(Process process)
     {
         var output = process.StandardOutput.ReadToEndAsync();
@@ -107,7 +113,7 @@ public class CertificateTests
         finally
         {
             daemon?.Kill(entireProcessTree: true);
-            if (systemBefore is null) File.Delete(SystemKeychain); else File.WriteAllText(SystemKeychain, systemBefore);
+            RestoreSystemKeychain(systemBefore);
             Directory.Delete(home, recursive: true);
         }
     }
@@ -136,7 +142,7 @@ public class CertificateTests
         }
         finally
         {
-            if (systemBefore is null) File.Delete(SystemKeychain); else File.WriteAllText(SystemKeychain, systemBefore);
+            RestoreSystemKeychain(systemBefore);
         }
     }
 
