@@ -119,23 +119,30 @@ namespace RALDANO.ScannerBridge.Core.Services
                 return;
 
             _isEnabled = false;
-            _cts?.Cancel();
+            var cts = _cts;
+            var monitorTask = _monitorTask;
+            cts?.Cancel();
 
-            if (_monitorTask != null)
+            if (monitorTask != null)
             {
                 try
                 {
                     // ScanAsync is not given the token, so a scan in flight runs to completion
                     // here. Its images are enqueued before the queue is drained below, and so they
                     // are discarded too.
-                    await _monitorTask;
+                    await monitorTask;
                 }
                 catch (OperationCanceledException) { }
             }
 
-            _cts?.Dispose();
-            _cts = null;
-            _monitorTask = null;
+            // An Enable during the wait started a new monitor with its own token source, which
+            // is left to it.
+            if (_cts == cts)
+            {
+                _cts?.Dispose();
+                _cts = null;
+                _monitorTask = null;
+            }
 
             // Drop whatever was never collected, and the temp files behind it.
             var abandoned = DrainQueue();
