@@ -184,6 +184,24 @@ public class DaemonTests(DaemonFixture daemon)
 
         var capabilities = await daemon.GetJsonAsync($"api/twain/scanners/{Uri.EscapeDataString(Ambir)}/capabilities");
         Assert.Contains("Duplex", capabilities.GetProperty("capabilities").GetProperty("supportedDuplexModes").EnumerateArray().Select(m => m.GetString()));
+        var pageSizes = capabilities.GetProperty("capabilities").GetProperty("supportedPageSizes").EnumerateArray().Select(s => s.GetString()).ToList();
+        Assert.Contains("Legal", pageSizes);
+        Assert.DoesNotContain("B4", pageSizes);
+
+        // A second Ambir scanner, a flatbed, asked for while the DS490 is open.
+        var flatbed = Directory.CreateDirectory(Path.Combine(daemon.ScannerDir, "ambir-flatbed", "feeder")).Parent!.FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(flatbed, "device.json"), "{\"id\":\"ambir-flatbed\",\"name\":\"Ambir Flatbed\",\"usbVendorId\":8428,"
+                + "\"usbProductId\":1,\"isFeeder\":false,\"widthInches\":11.7,\"heightInches\":17,\"resolutions\":[300],\"supportsDuplex\":false}");
+            var flatbedCapabilities = (await daemon.GetJsonAsync("api/twain/scanners/Ambir%20Flatbed/capabilities")).GetProperty("capabilities");
+            Assert.True(flatbedCapabilities.GetProperty("supportsFlatbed").GetBoolean());
+            Assert.Equal(300, flatbedCapabilities.GetProperty("maxResolution").GetInt32());
+        }
+        finally
+        {
+            Directory.Delete(flatbed, recursive: true);
+        }
 
         var unknown = await daemon.Client.GetAsync("api/twain/scanners/Nobody/capabilities");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);

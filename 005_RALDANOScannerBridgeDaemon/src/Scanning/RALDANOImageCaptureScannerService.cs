@@ -359,13 +359,15 @@ namespace RALDANO.ScannerBridge.Daemon.Scanning
         public async Task<RALDANOScannerCapabilities> GetCapabilitiesAsync(string sourceName)
         {
             // Capabilities are cached for the open session. The source is opened only when nothing
-            // is cached, and the cache is cleared wherever _openSource is.
-            if (_capabilities == null && !await OpenSourceAsync(sourceName))
+            // is cached or another source is open, and the cache is cleared wherever _openSource is.
+            if ((_capabilities == null || !string.Equals(_openSource, sourceName, StringComparison.OrdinalIgnoreCase))
+                && !await OpenSourceAsync(sourceName))
             {
                 throw new InvalidOperationException($"Could not open '{sourceName}' to read its capabilities");
             }
 
-            var caps = _capabilities!;
+            var caps = _capabilities
+                ?? throw new InvalidOperationException($"Could not read the capabilities of '{sourceName}'");
 
             double widthInches = caps.WidthInches;
             double heightInches = caps.HeightInches;
@@ -473,7 +475,7 @@ namespace RALDANO.ScannerBridge.Daemon.Scanning
             (RALDANOPageSize.A5, 5.83, 8.27),
             (RALDANOPageSize.A6, 4.13, 5.83),
             (RALDANOPageSize.A3, 11.69, 16.54),
-            (RALDANOPageSize.B4, 6.93, 9.84),
+            (RALDANOPageSize.B4, 9.84, 13.90),
             (RALDANOPageSize.B5, 7.25, 10.5)
         };
 
@@ -496,8 +498,8 @@ namespace RALDANO.ScannerBridge.Daemon.Scanning
             foreach (var (size, width, height) in StandardPageSizes)
             {
                 // Sizes are compared in portrait orientation only, width against width and height
-                // against height. Example: an area of 8.5 x 14 admits Letter, Legal, A4, A5, A6,
-                // B4 and B5, but not A3, because 11.69 exceeds 8.52.
+                // against height. Example: an area of 8.5 x 14 admits Letter, Legal, A4, A5, A6
+                // and B5, but not A3 or B4, because 11.69 and 9.84 exceed 8.52.
                 if (width <= widthInches + tolerance && height <= heightInches + tolerance)
                     sizes.Add(size);
             }
