@@ -333,7 +333,9 @@ public class RALDANOTwainController : ControllerBase
             
             return new EmptyResult(); // Already written to response stream
         }
-        catch (Exception ex)
+        // Once pages have gone out the status can no longer change; the exception middleware
+        // aborts such a response.
+        catch (Exception ex) when (!HttpContext.Response.HasStarted)
         {
             _logger.LogError(ex, "Error during scan");
             return StatusCode(500, new { success = false, error = ex.Message });

@@ -25,6 +25,13 @@ namespace RALDANO.ScannerBridge.Api.Middleware
             {
                 await _next(context);
             }
+            catch (Exception ex) when (context.Response.HasStarted)
+            {
+                // Status and body are already on their way, so no error response can follow. The
+                // connection is aborted, and the client sees a broken transfer, not a short one.
+                _logger.LogError(ex, "Request failed after its response started: {Path}", context.Request.Path);
+                context.Abort();
+            }
             catch (OperationCanceledException)
             {
                 _logger.LogWarning("Request cancelled: {Path}", context.Request.Path);
