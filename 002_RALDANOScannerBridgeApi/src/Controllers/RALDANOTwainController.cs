@@ -333,11 +333,15 @@ public class RALDANOTwainController : ControllerBase
             
             return new EmptyResult(); // Already written to response stream
         }
-        // Once pages have gone out the status can no longer change; the exception middleware
-        // aborts such a response.
-        catch (Exception ex) when (!HttpContext.Response.HasStarted)
+        catch (Exception ex)
         {
             _logger.LogError(ex, "Error during scan");
+            // Once pages have gone out the status can no longer change, so rethrowing is the only
+            // way left to abort the response.
+            if (HttpContext.Response.HasStarted)
+            {
+                throw;
+            }
             return StatusCode(500, new { success = false, error = ex.Message });
         }
     }
