@@ -271,7 +271,7 @@ namespace RALDANO.ScannerBridge.Daemon.Scanning
             }
 
             // Decoding stops at the first NUL byte, or covers the whole buffer when there is none.
-            var json = Encoding.UTF8.GetString(buffer, 0, Array.IndexOf(buffer, (byte)0) is var end and >= 0 ? end : buffer.Length);
+            var json = DecodeUtf8(buffer);
 
             try
             {
@@ -570,12 +570,12 @@ namespace RALDANO.ScannerBridge.Daemon.Scanning
                 throw new InvalidOperationException("No scanner source is open");
 
             // Each scan writes into its own directory under the temporary folder.
-            var inMemoryRoot = Path.Combine(Path.GetTempPath(), SpoolRootName);
+            var spoolRoot = Path.Combine(Path.GetTempPath(), SpoolRootName);
             // The "N" format is 32 hex digits with no hyphens. Each scan gets a fresh directory,
             // so pages from different scans never share a folder. When pages are returned, this
             // method leaves the directory in place, since their paths go out in SpooledFilePath.
             // SweepOrphanedSpoolFiles removes whatever is left at the next start.
-            var spoolDir = Directory.CreateDirectory(Path.Combine(inMemoryRoot, Guid.NewGuid().ToString("N")));
+            var spoolDir = Directory.CreateDirectory(Path.Combine(spoolRoot, Guid.NewGuid().ToString("N")));
             try
             {
                 // Owner-only: the directory holds scanned documents.
