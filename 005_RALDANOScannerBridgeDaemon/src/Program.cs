@@ -272,7 +272,7 @@ namespace RALDANO.ScannerBridge.Daemon
 
             // The subject must match the one looked up by TrustCertificate and by Kestrel
             // configuration, or neither will find the certificate.
-            var certificate = RALDANOCertificateFactory.CreateSelfSigned("CN=RALDANO Scanner Bridge", 5);
+            var certificate = RALDANOCertificateFactory.CreateSelfSigned(RALDANOCertificateFactory.DefaultSubject, RALDANOCertificateFactory.DefaultValidityYears);
             store.Install(certificate);
 
             Log.Information("Certificate installed: {Subject} ({Thumbprint})", certificate.Subject, certificate.Thumbprint);
@@ -294,7 +294,7 @@ namespace RALDANO.ScannerBridge.Daemon
             var keychain = userName is null
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library/Keychains/login.keychain-db")
                 : Path.Combine("/Users", userName, "Library/Keychains/login.keychain-db");
-            var pem = RALDANOMacKeychainCertificateStore.ExportPemFromKeychain("CN=RALDANO Scanner Bridge", keychain);
+            var pem = RALDANOMacKeychainCertificateStore.ExportPemFromKeychain(RALDANOCertificateFactory.DefaultSubject, keychain);
             if (pem is null)
             {
                 Log.Error("No certificate found in {Keychain}. Run --install-cert first, as your own user.", keychain);
@@ -361,7 +361,7 @@ namespace RALDANO.ScannerBridge.Daemon
                         int port = settings.Port <= 0 ? 53052 : settings.Port;
 
                         var store = new RALDANOMacKeychainCertificateStore(null);
-                        var certificate = store.Find("CN=RALDANO Scanner Bridge");
+                        var certificate = store.Find(RALDANOCertificateFactory.DefaultSubject);
                         // A certificate without a usable private key cannot serve TLS, so it is
                         // treated like a missing one and HTTP is used.
                         if (certificate?.HasPrivateKey == true)
