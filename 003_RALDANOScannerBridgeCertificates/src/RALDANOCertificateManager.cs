@@ -74,7 +74,7 @@ namespace RALDANO.ScannerBridge.Certificates
                     return cert;
                 }
 
-                // 3. 如果 LocalMachine 失败，尝试 CurrentUser（fallback从LocalMachine到CurrentUser）
+                // 3. If LocalMachine fails, fall back to CurrentUser
                 if (storeLocation == StoreLocation.LocalMachine)
                 {
                     // This fallback runs only when LocalMachine was configured; a CurrentUser
