@@ -12,8 +12,8 @@ fi
 export TMPDIR
 root=$(cd "$(dirname "$0")/.." && pwd)
 bash "$root/stubs/install.sh"
-daemon="$root/005_RALDANOScannerBridgeDaemon/bin/Debug/net10.0/RALDANO.ScannerBridge.Daemon.dll"
-[ -f "$daemon" ] || dotnet build "$root/005_RALDANOScannerBridgeDaemon" --nologo -v q >/dev/null
+daemon="$root/src/RALDANO.ScannerBridge.Daemon/bin/Debug/net10.0/RALDANO.ScannerBridge.Daemon.dll"
+[ -f "$daemon" ] || dotnet build "$root/src/RALDANO.ScannerBridge.Daemon" --nologo -v q >/dev/null
 
 licensing_port=${RALDANO_LICENSING_PORT:-$((20000 + RANDOM % 20000))}
 dotnet "$root/stubs/licensing/bin/Debug/net10.0/LicensingStandIn.dll" --urls "http://127.0.0.1:$licensing_port" >/dev/null &
